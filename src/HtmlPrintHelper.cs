@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -10,8 +11,16 @@ namespace DravoMex;
 /// </summary>
 public static class HtmlPrintHelper
 {
+    /// <summary>
+    /// Imprime el HTML indicado en la impresora especificada o por defecto.
+    /// Crea un hilo con STA para WebView2 y espera a que termine la impresión.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">Si WebView2 no está disponible o falla</exception>
     public static Task PrintAsync(string html, string? printer, ILogger logger)
     {
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            throw new InvalidOperationException("Impresión HTML solo disponible en Windows.");
+
         if (string.IsNullOrWhiteSpace(html))
             return Task.FromException(new ArgumentException("Se requiere HTML."));
 
@@ -78,10 +87,21 @@ public static class HtmlPrintHelper
 
                                 var settings = core.Environment?.CreatePrintSettings()
                                     ?? throw new InvalidOperationException("WebView2: no se pudo crear PrintSettings.");
+                                bool iscolor = true;
                                 // With no printer name, the settings keep the system default
                                 // printer.
                                 if (!string.IsNullOrWhiteSpace(printer))
                                     settings.PrinterName = printer;
+
+                                settings.ShouldPrintBackgrounds = true;
+                                settings.ShouldPrintHeaderAndFooter = false;
+                                settings.ShouldPrintSelectionOnly = false;
+                                settings.Orientation = CoreWebView2PrintOrientation.Portrait;
+
+                                if (iscolor)
+                                    settings.ColorMode = CoreWebView2PrintColorMode.Color;
+                                else
+                                    settings.ColorMode = CoreWebView2PrintColorMode.Grayscale;
 
                                 var status = await core.PrintAsync(settings);
                                 if (status == CoreWebView2PrintStatus.Succeeded)
@@ -123,6 +143,7 @@ public static class HtmlPrintHelper
 
         // WebView2 and Windows Forms require a single-threaded apartment.
         thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
         thread.Start();
 
         return tcs.Task;
