@@ -73,10 +73,19 @@ public static class HtmlPrintHelper
                 }
             };
 
+            // La inicialización termina dentro del bucle de mensajes: esperarla aquí bloquearía el hilo STA.
+            // Se navega (o se informa del fallo) cuando termina, ya con Application.Run en marcha.
             var navTask = wv.EnsureCoreWebView2Async();
-            navTask.Wait();
-
-            wv.CoreWebView2.NavigateToString(html);
+            navTask.ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    tcs.TrySetException(t.Exception!.InnerException!);
+                    Application.Exit();
+                    return;
+                }
+                wv.CoreWebView2.NavigateToString(html);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
             System.Windows.Forms.Application.Run();
         });
         thread.SetApartmentState(ApartmentState.STA);

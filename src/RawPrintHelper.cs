@@ -33,7 +33,9 @@ public static class RawPrintHelper
     {
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             return null;
-        return System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>().FirstOrDefault();
+        // Una PrinterSettings nueva apunta a la impresora por defecto; sin ninguna, no es válida
+        var settings = new System.Drawing.Printing.PrinterSettings();
+        return settings.IsValid ? settings.PrinterName : null;
     }
 
     /// <summary>Devuelve los nombres de impresoras instaladas</summary>

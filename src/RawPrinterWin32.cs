@@ -77,17 +77,24 @@ public class RawPrinterWin32
                 }
                 finally
                 {
+                    // La limpieza no debe pisar el error Win32 que el llamador lee con GetLastWin32Error
+                    var err = Marshal.GetLastPInvokeError();
                     EndPagePrinter(hPrinter);
+                    Marshal.SetLastPInvokeError(err);
                 }
             }
             finally
             {
+                var err = Marshal.GetLastPInvokeError();
                 EndDocPrinter(hPrinter);
+                Marshal.SetLastPInvokeError(err);
             }
         }
         finally
         {
+            var err = Marshal.GetLastPInvokeError();
             ClosePrinter(hPrinter);
+            Marshal.SetLastPInvokeError(err);
         }
     }
 }

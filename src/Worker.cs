@@ -211,7 +211,8 @@ public class Worker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error en petición {Path}", normalizedPath);
-            await WriteJson(resp, 500, new { error = ex.Message });
+            // Si el cliente ya se desconectó, esta escritura también falla: no debe salir del async void
+            try { await WriteJson(resp, 500, new { error = ex.Message }); } catch { }
         }
         finally
         {
@@ -312,8 +313,9 @@ public class Worker : BackgroundService
     /// <summary>Texto plano + saltos de línea + comando de corte (muchas térmicas)</summary>
     private static byte[] BuildEscPos(string text)
     {
-        var enc = System.Text.Encoding.UTF8;
-        var init = new byte[] { 0x1B, 0x40 }; // ESC @
+        // Las térmicas no entienden UTF-8: el texto va en PC850 (acentos, ñ, ¿, ¡) y se elige esa tabla
+        var enc = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(850)!;
+        var init = new byte[] { 0x1B, 0x40, 0x1B, 0x74, 0x02 }; // ESC @, ESC t 2 (PC850)
         var cut = new byte[] { 0x1D, 0x56, 0x00 }; // GS V 0 (corte)
         var textBytes = enc.GetByteCount(text);
         var buf = new byte[init.Length + textBytes + cut.Length + 6];

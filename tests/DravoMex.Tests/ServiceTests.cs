@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -95,6 +96,21 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         resp = await _http.PostAsync("print", Json("""{"printer":"Tickets"}"""));
         Assert.Equal(HttpStatusCode.BadRequest, resp.StatusCode);
         Assert.Equal("Se requiere 'raw' (base64), 'lines' (array) o 'content' (string)", (await Body(resp)).GetProperty("error").GetString());
+
+        // Una tablet que se desconecta a mitad del envío no tumba el servicio
+        using (var client = new TcpClient("127.0.0.1", service.Port))
+        {
+            client.GetStream().Write(Encoding.ASCII.GetBytes(
+                "POST /print HTTP/1.1\r\nHost: x\r\nContent-Type: application/json\r\nContent-Length: 100\r\n\r\n{\"lines\":"));
+            await Task.Delay(300);
+            client.LingerState = new LingerOption(true, 0);
+        }
+        await Task.Delay(300);
+        Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync("")).StatusCode);
+
+        // El ticket va en PC850, la tabla que se elige tras ESC @, y no en UTF-8
+        var escPos = (byte[])typeof(Worker).GetMethod("BuildEscPos", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, ["Año"])!;
+        Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 0x02, (byte)'A', 0xA4, (byte)'o', 0x0A }, escPos[..9]);
     }
 
     [Fact]
