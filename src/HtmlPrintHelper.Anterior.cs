@@ -75,8 +75,8 @@ public static class HtmlPrintHelper
 
             // La inicialización termina dentro del bucle de mensajes: esperarla aquí bloquearía el hilo STA.
             // Se navega (o se informa del fallo) cuando termina, ya con Application.Run en marcha.
-            var navTask = wv.EnsureCoreWebView2Async();
-            navTask.ContinueWith(t =>
+            var initTask = wv.EnsureCoreWebView2Async();
+            initTask.ContinueWith(t =>
             {
                 if (t.IsFaulted)
                 {
