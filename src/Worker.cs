@@ -127,8 +127,7 @@ public class Worker : BackgroundService
                 {
                     try
                     {
-                        var str = rawEl.GetString()!;
-                        dataToSend = Convert.FromBase64String(str);
+                        dataToSend = Convert.FromBase64String(rawEl.GetString()!);
                     }
                     catch
                     {
@@ -183,17 +182,15 @@ public class Worker : BackgroundService
                 }
 
                 // Impresión en segundo plano: se responde 202 (aceptado) sin esperar a la impresora
-                var htmlContent = html;
-                var log = _logger;
                 _ = Task.Run(async () =>
                 {
                     try
                     {
-                        await HtmlPrintHelper.PrintAsync(htmlContent, printerNameHtml, log);
+                        await HtmlPrintHelper.PrintAsync(html, printerNameHtml, _logger);
                     }
                     catch (Exception ex)
                     {
-                        log.LogError(ex, "Error en /print-html (impresión en segundo plano)");
+                        _logger.LogError(ex, "Error en /print-html (impresión en segundo plano)");
                     }
                 });
 
@@ -345,7 +342,7 @@ public class Worker : BackgroundService
         resp.ContentEncoding = System.Text.Encoding.UTF8;
         var bytes = JsonSerializer.SerializeToUtf8Bytes(obj, new JsonSerializerOptions
         {
-            DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase
         });
         resp.ContentLength64 = bytes.Length;
