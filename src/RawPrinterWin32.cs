@@ -6,7 +6,6 @@ namespace DravoMex;
 /// Imprime bytes en crudo a una impresora de Windows (Win32 spool).
 /// Documentación: https://learn.microsoft.com/en-us/windows/win32/printdocs/printing-raw-data-from-print-applications
 /// </summary>
-[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 public class RawPrinterWin32
 {
     [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
